@@ -77,8 +77,8 @@ internal partial class Program
         {
             const string actual = ServerUpdater.Version;
             var disponible = await ConsultarVersion(cfg, forzar == true);
-            var hayNueva = disponible != null && Version.TryParse(disponible, out var v1)
-                        && Version.TryParse(actual, out var v0) && v1 > v0;
+            var hayNueva = disponible != null && System.Version.TryParse(disponible, out var v1)
+                        && System.Version.TryParse(actual, out var v0) && v1 > v0;
             // PCs que impiden actualizar (para avisar bien, no solo "bloqueado")
             var (sinEsc, enUso, sinAct) = reg.EstadoRiesgo();
             // si ya hay una nueva esperando y no se está bajando, arrancamos la descarga solos
@@ -133,7 +133,7 @@ internal partial class Program
             const string actual = ServerUpdater.Version;
             var disponible = await ConsultarVersion(cfg, forzar: true);
             if (disponible == null) return Results.BadRequest(new { error = "No pude consultar la nube. ¿Hay internet?" });
-            if (!(Version.TryParse(disponible, out var v1) && Version.TryParse(actual, out var v0) && v1 > v0))
+            if (!(System.Version.TryParse(disponible, out var v1) && System.Version.TryParse(actual, out var v0) && v1 > v0))
                 return Results.Ok(new { ok = true, enVivo = false, mensaje = $"Ya estás en la última versión ({actual})." });
             var hay = await ServerUpdater.CheckAsync(cfg["Cloud:Url"]);
             if (!hay) return Results.BadRequest(new { error = "No se pudo descargar la actualización. Mirá gestionarena-log.txt." });

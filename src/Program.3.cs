@@ -51,6 +51,7 @@ builder.Services.AddSingleton<ChatStore>();
 builder.Services.AddSignalR(o => { o.MaximumReceiveMessageSize = 300 * 1024 * 1024; });
 builder.Services.AddCors(o => o.AddDefaultPolicy(p => p.AllowAnyOrigin().AllowAnyHeader().AllowAnyMethod()));
 builder.Services.AddHostedService<Heartbeat>();
+builder.Services.AddSingleton<ScreenStore>();
 
 var app = builder.Build();
 app.UseCors();
@@ -427,6 +428,46 @@ app.MapPost("/cliente/recuperar", async (RecuperarRequest req, CiberDb db) =>
 });
 
 app.UseDefaultFiles(new DefaultFilesOptions { DefaultFileNames = { "ciberapp.html" } });
+// wwwroot al lado del programa: ahí SubirFondo guarda los fondos (/backgrounds/<archivo>)
+var wwwroot = Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "wwwroot")).FullName;
+app.UseStaticFiles(new StaticFileOptions { FileProvider = new Microsoft.Extensions.FileProviders.PhysicalFileProvider(wwwroot) });
+app.MapHub<AgentHub>("/hub");
+
+// === Panel del admin ===
+var c = new cl();
+app.MapPost("/admin/login", Login);
+app.MapGet("/admin/resumen", (HttpContext ctx, string? period, int? branch, CiberDb db) => c.ResumenVentas(ctx, period!, branch, db));
+app.MapGet("/admin/caja", c.EstadoCaja);
+app.MapPost("/admin/caja/cerrar", c.CerrarCaja);
+app.MapPost("/admin/caja/modo", c.GuardarModoCaja);
+app.MapGet("/admin/permisos", c.ObtenerPermisosRol);
+app.MapPost("/admin/permisos", c.GuardarPermisosRol);
+app.MapPost("/admin/pcs/{pcName}/fondo", c.SubirFondo).DisableAntiforgery();
+app.MapPost("/admin/pcs/{pcName}/texto", c.GuardarTextoPantalla);
+app.MapPost("/admin/pcs/{pcName}/captura", c.IniciarCaptura);
+app.MapGet("/admin/pcs/{pcName}/captura", c.ObtenerCaptura);
+app.MapPost("/admin/pcs/{pcName}/input", c.EnviarInput);
+app.MapPost("/admin/pcs/{pcName}/zona", SetZone);
+app.MapPost("/admin/happyhour", c.GuardarHappyHour);
+app.MapDelete("/admin/happyhour/{id}", c.BorrarHappyHour);
+app.MapPost("/admin/ticket", c.GuardarTicket);
+app.MapPost("/admin/fidelizacion", c.GuardarLoyalty);
+app.MapPost("/admin/miembros/{id}/canjear", c.CanjearPremio);
+app.MapPost("/admin/listanegra", c.AgregarBlacklist);
+app.MapDelete("/admin/listanegra/{id}", BlacklistRemove);
+app.MapPost("/admin/cumples/paquetes", BirthdayTypeSave);
+app.MapDelete("/admin/cumples/paquetes/{id}", BirthdayTypeDelete);
+app.MapPost("/admin/productos", ProductCreate);
+app.MapPut("/admin/productos/{id}/stock", ProductStock);
+app.MapPost("/admin/tienda/venta", VentaTienda);
+app.MapPost("/admin/stock/conteo", CountStock);
+app.MapGet("/admin/stock/diferencias", RegistroCambiosPrecios);
+app.MapPost("/admin/gastos", ExpenseCreate);
+app.MapDelete("/admin/gastos/{id}", ExpenseDelete);
+app.MapGet("/admin/actualizacion", info);
+app.MapPost("/admin/actualizacion/buscar", check);
+app.MapPost("/admin/actualizacion/instalar", instalarAhora);
+app.MapPost("/admin/actualizar", update);
 
 // Un minuto después de arrancar, si en la nube hay un programa de las PCs más nuevo, lo trae.
 _ = Task.Run(async () =>

@@ -36,3 +36,18 @@ internal record ChatSendRequest(string Text);
 internal record CajaMovRequest(
     string Kind, decimal Amount, string Concept,
     string Method, int Branch, string Cashier);
+
+// ── Sign-in, staff and members ───────────────────────
+internal record LoginRequest(string Username, string Password);
+internal record EmployeeRequest(string Username, string Password, string Name, string Role, int? BranchId);
+internal record BranchRequest(string Name);
+internal record RegistroRequest(string Username, string Password, string Name, string Dni);
+internal record RecuperarRequest(string Username);
+internal record EmpSession(int Id, string Name, string Role, int? BranchId);
+
+// ── Shop, PCs and cash register ──────────────────────
+internal record VentaRequest(List<VentaLinea> Items, string Method, string ClientName);
+internal record ZoneRequest(string Zone);
+internal record ScreenTextRequest(string WelcomeText);
+internal record ModoCajaRequest(string Modo);
+internal record CajaCierreRequest(decimal CountedCash);
