@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -7,6 +8,7 @@ using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.DependencyInjection;
 
 // Cada servidor arranca en su propia carpeta de trabajo (base y claves nuevas), como lo haría un dueño:
 // por eso las pruebas no corren en paralelo.
@@ -74,6 +76,26 @@ internal class Servidor : WebApplicationFactory<Program>
         return (hub, cola.Reader);
     }
 
+    /// <summary>Lee o cambia la base del servidor directamente.</summary>
+    public T Db<T>(Func<CiberDb, T> f)
+    {
+        using var scope = Services.CreateScope();
+        return f(scope.ServiceProvider.GetRequiredService<CiberDb>());
+    }
+
     public static async Task<string> Recibir(ChannelReader<string> cola) =>
         await cola.ReadAsync(new CancellationTokenSource(TimeSpan.FromSeconds(10)).Token);
+}
+
+internal static class Pedidos
+{
+    public static async Task<(HttpStatusCode, JsonNode?)> Enviar(this HttpClient c, HttpMethod metodo, string url, object? body = null)
+    {
+        var r = await c.SendAsync(new HttpRequestMessage(metodo, url) { Content = body == null ? null : JsonContent.Create(body) });
+        var texto = await r.Content.ReadAsStringAsync();
+        return (r.StatusCode, texto == "" ? null : JsonNode.Parse(texto));
+    }
+    public static Task<(HttpStatusCode, JsonNode?)> Post(this HttpClient c, string url, object? body = null) => c.Enviar(HttpMethod.Post, url, body);
+    public static Task<(HttpStatusCode, JsonNode?)> Get(this HttpClient c, string url) => c.Enviar(HttpMethod.Get, url);
+    public static Task<(HttpStatusCode, JsonNode?)> Delete(this HttpClient c, string url) => c.Enviar(HttpMethod.Delete, url);
 }
