@@ -436,6 +436,7 @@ app.MapHub<AgentHub>("/hub");
 // === Panel del admin ===
 var c = new cl();
 app.MapPost("/admin/login", Login);
+// sin period el resumen es el de hoy: el parámetro es opcional
 app.MapGet("/admin/resumen", (HttpContext ctx, string? period, int? branch, CiberDb db) => c.ResumenVentas(ctx, period!, branch, db));
 app.MapGet("/admin/caja", c.EstadoCaja);
 app.MapPost("/admin/caja/cerrar", c.CerrarCaja);

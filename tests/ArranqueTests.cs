@@ -37,7 +37,6 @@ public class ArranqueTests
         await Apagar(viejo);
         var backup = Directory.CreateTempSubdirectory("backup").FullName;
         File.Copy(Path.Combine(viejo.Carpeta, "ciberserver.db"), Path.Combine(backup, "ciberserver.db"));
-        File.WriteAllText(Path.Combine(backup, "chat.json"), "[]");
         var restaurar = Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "backup_restaurar")).FullName;
         File.WriteAllText(Path.Combine(restaurar, "preparada"), backup);
 
