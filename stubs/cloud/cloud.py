@@ -12,7 +12,7 @@ class Cloud(http.server.BaseHTTPRequestHandler):
         for kind in ("server", "agent"):
             if self.path.startswith(f"/api/{kind}-package/"):
                 name = f"{kind}-{self.path.rsplit('/', 1)[1]}.zip"
-        path = os.path.join(folder, os.path.basename(name or ""))
+        path = os.path.join(folder, name or "")
         if not name or not os.path.isfile(path):
             self.send_error(404)
             return
