@@ -380,6 +380,12 @@ app.MapPost("/cliente/login", async (LoginRequest req, CiberDb db) =>
 {
     var u = (req.Username ?? "").Trim().ToLower();
     var m = await db.Members.FirstOrDefaultAsync(x => x.Username == u);
+    if (m != null && clavesTemporales.TryGetValue(m.Id, out var temporal) && Pw.Verify(req.Password ?? "", temporal.Item1, temporal.Item2))
+    {
+        (m.PasswordHash, m.PasswordSalt) = temporal;   // entró con la clave del mail: pasa a ser la suya
+        clavesTemporales.TryRemove(m.Id, out _);
+        await db.SaveChangesAsync();
+    }
     if (m == null || !m.Active || !Pw.Verify(req.Password ?? "", m.PasswordHash, m.PasswordSalt))
         return Results.BadRequest(new { error = "Usuario o contraseña incorrectos." });
     var token = Guid.NewGuid().ToString("N");
@@ -418,12 +424,12 @@ app.MapPost("/cliente/recuperar", async (RecuperarRequest req, CiberDb db) =>
     var m = await db.Members.FirstOrDefaultAsync(x => x.Username == u);
     var resp = new { exito = true, mensaje = "Si el email existe, te enviamos una clave temporal." };
     if (m == null || !m.Active || !EmailService.Configurado) return Results.Ok(resp);
-    var clave = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(3)).ToLower(); // 6 hex
+    var clave = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(6)).ToLower(); // 12 hex
     var (hash, salt) = Pw.Make(clave);
-    m.PasswordHash = hash; m.PasswordSalt = salt;
-    await db.SaveChangesAsync();
+    // la clave actual sigue valiendo: la temporal la reemplaza recién cuando se entra con ella
+    clavesTemporales[m.Id] = (hash, salt);
     var html = $"<p>Hola <b>{System.Net.WebUtility.HtmlEncode(m.Name)}</b>, tu clave temporal de CiberApp es:</p><p style=\"font-size:22px\"><b>{clave}</b></p><p>Entrá y cambiala por una nueva desde “Mis datos”.</p>";
-    _ = Task.Run(async () => { try { await EmailService.EnviarAsync(m.Username, "Tu clave de CiberApp", html); } catch { } });
+    _ = Task.Run(async () => { try { await EmailService.EnviarAsync(m.Username, "Tu clave de CiberApp", html); } catch (Exception ex) { Log("No se pudo mandar la clave temporal a " + m.Username + ": " + ex.Message); } });
     return Results.Ok(resp);
 });
 

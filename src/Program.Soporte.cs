@@ -10,6 +10,8 @@ partial class Program
 
     internal static readonly ConcurrentDictionary<string, EmpSession> empSessions = new();
     internal static readonly ConcurrentDictionary<string, int> clienteTokens = new();
+    /// <summary>La clave temporal (hash, sal) que /cliente/recuperar mandó por mail a cada cliente, hasta que entra con ella.</summary>
+    static readonly ConcurrentDictionary<int, (string, string)> clavesTemporales = new();
 
     /// <summary>El empleado del header X-Token; si no está en memoria se busca en EmpTokens (sobrevive a un reinicio).</summary>
     static EmpSession? SesionEmpleado(HttpContext ctx)

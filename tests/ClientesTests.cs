@@ -60,8 +60,10 @@ public class ClientesTests
         var texto = await mail.WaitAsync(TimeSpan.FromSeconds(15));
         var cuerpo = texto[(texto.IndexOf("\n\n") + 2)..];
         var html = Encoding.UTF8.GetString(Convert.FromBase64String(cuerpo.Replace("\n", "")));
-        var clave = Regex.Match(html, "<b>([0-9a-f]{6})</b>").Groups[1].Value;
+        var clave = Regex.Match(html, "<b>([0-9a-f]{12})</b>").Groups[1].Value;
         Assert.Contains("To: ana@mail.com", texto);
+        // hasta que se use la del mail, la clave de siempre sigue entrando
+        Assert.Equal(HttpStatusCode.OK, (await c.Post("/cliente/login", new { username = "ana@mail.com", password = "abcd" })).Item1);
         Assert.Equal(HttpStatusCode.OK, (await c.Post("/cliente/login", new { username = "ana@mail.com", password = clave })).Item1);
         Assert.Equal(HttpStatusCode.BadRequest, (await c.Post("/cliente/login", new { username = "ana@mail.com", password = "abcd" })).Item1);
         smtp.Stop();
