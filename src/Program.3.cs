@@ -92,16 +92,18 @@ using (var scope = app.Services.CreateScope())
         var andClave = Generar();
         var (andHash, andSalt) = Pw.Make(andClave);
         db.Employees.Add(new Employee { Username = "android", PasswordHash = andHash, PasswordSalt = andSalt, Name = "QR Android", Role = "cajero" });
-        // Dos cuentas extra que el dueño crea y asigna a quien se las pida — sin
-        // código aleatorio: usuario y clave son fijos (pedido del cliente).
-        var (l1H, l1S) = Pw.Make("libre");
+        // Dos cuentas extra que el dueño crea y asigna a quien se las pida: el usuario es
+        // fijo y la clave, aleatoria como las de arriba, no se pide cambiar.
+        var l1Clave = Generar();
+        var (l1H, l1S) = Pw.Make(l1Clave);
         db.Employees.Add(new Employee { Username = "libre1", PasswordHash = l1H, PasswordSalt = l1S, Name = "Consulta libre 1", Role = "cajero", MustChangePassword = false });
-        var (l2H, l2S) = Pw.Make("libre");
+        var l2Clave = Generar();
+        var (l2H, l2S) = Pw.Make(l2Clave);
         db.Employees.Add(new Employee { Username = "libre2", PasswordHash = l2H, PasswordSalt = l2S, Name = "Consulta libre 2", Role = "cajero", MustChangePassword = false });
         db.Settings.Add(new AppSetting { Key = "passwords_generated", Value = "1" });
         try { db.SaveChanges(); }
         catch (Exception ex) { Console.WriteLine("ERROR guardando usuarios/claves base: " + ex.Message); }
-        try { File.WriteAllText("claves_iniciales.txt", $"admin / {adminClave}\r\nqr    / {qrClave}   (CiberApp QR - PC)\r\nandroid / {andClave}   (CiberApp QR - casa / Android)\r\nlibre1 / libre / libre2 / libre   (Consulta libre: un minuto por cliente — el dueño define a quién es asignada)\r\n"); }
+        try { File.WriteAllText("claves_iniciales.txt", $"admin / {adminClave}\r\nqr    / {qrClave}   (CiberApp QR - PC)\r\nandroid / {andClave}   (CiberApp QR - casa / Android)\r\nlibre1 / {l1Clave} / libre2 / {l2Clave}   (Consulta libre: un minuto por cliente — el dueño define a quién es asignada)\r\n"); }
         catch (Exception ex) { Console.WriteLine("ERROR escribiendo claves_iniciales.txt: " + ex.Message); }
     }
     if (!db.Settings.Any(x => x.Key == "packs_seeded_v4"))

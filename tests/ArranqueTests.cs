@@ -24,7 +24,9 @@ public class ArranqueTests
         Assert.Equal(17, packs.AsArray().Count);
         var admin = await s.CreateClient().PostAsJsonAsync("/admin/login", new { username = "admin", password = s.ClaveAdmin });
         Assert.True((bool)(await Json(admin))["mustChange"]!);
-        var libre = await s.CreateClient().PostAsJsonAsync("/admin/login", new { username = "libre1", password = "libre" });
+        Assert.Equal(HttpStatusCode.BadRequest, (await s.CreateClient().PostAsJsonAsync("/admin/login", new { username = "libre1", password = "libre" })).StatusCode);
+        var claveLibre = File.ReadLines(Path.Combine(s.Carpeta, "claves_iniciales.txt")).Last().Split('/')[1].Trim();
+        var libre = await s.CreateClient().PostAsJsonAsync("/admin/login", new { username = "libre1", password = claveLibre });
         Assert.False((bool)(await Json(libre))["mustChange"]!);
         Assert.True(File.Exists(Path.Combine(s.Carpeta, "ciberserver.db")));
     }
