@@ -267,7 +267,7 @@ internal partial class Program
             LoadedBy = quien, IsWithdrawal = req.IsWithdrawal,
             Supplier = req.Supplier ?? "", InvoiceNumber = req.InvoiceNumber ?? "",
             Items = items.Count > 0 ? JsonSerializer.Serialize(items, new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.CamelCase }) : "",
-            Method = metodo, Iva = iva, FromCaja = cajaOrigen
+            Method = metodo, Iva = iva, FromCaja = cajaOrigen, UpdateStock = items.Count > 0 && req.UpdateStock
         };
         db.Expenses.Add(exp);
         // suma al stock SOLO si la factura realmente trajo mercadería
@@ -284,7 +284,7 @@ internal partial class Program
         {
             db.Payments.Add(new Payment
             {
-                Comprobante = "GASTO-" + DateTime.Now.Ticks, PcName = "-",
+                Comprobante = exp.Comprobante = "GASTO-" + DateTime.Now.Ticks, PcName = "-",
                 PackName = string.IsNullOrWhiteSpace(req.Supplier) ? "Gasto: " + req.Concept : "Factura " + req.Supplier,
                 Amount = -amount, GeneralAmount = -amount, Method = "Efectivo",
                 Cashier = cajaOrigen, Attraction = "Gastos", CreatedAt = DateTime.Now
@@ -300,6 +300,15 @@ internal partial class Program
         var e = await db.Expenses.FindAsync(id);
         if (e == null) return Results.NotFound();
         db.Expenses.Remove(e);
+        // se anula su salida de efectivo y se descuenta la mercadería que sumó al stock
+        if (e.Comprobante != "") foreach (var pago in db.Payments.Where(p => p.Comprobante == e.Comprobante)) pago.Voided = true;
+        if (e.UpdateStock)
+            foreach (var it in JsonSerializer.Deserialize<List<InvoiceItem>>(e.Items, new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.CamelCase })!.Where(x => x.Qty > 0))
+            {
+                var p = it.ProductId > 0 ? db.Products.FirstOrDefault(p => p.Id == it.ProductId)
+                                         : db.Products.FirstOrDefault(p => p.Code == (it.Code ?? "").Trim().ToUpper());
+                if (p != null) p.Stock -= it.Qty;
+            }
         await db.SaveChangesAsync();
         return Results.Ok(new { ok = true });
     }

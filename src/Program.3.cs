@@ -66,6 +66,12 @@ using (var scope = app.Services.CreateScope())
     // A las sucursales agregadas después, la columna está en 0: las pasamos a 10
     // (mismo valor por defecto) para que el botón de ARMAR rotativos no ofrezca 0 lugares.
     db.Database.ExecuteSqlRaw("UPDATE Branches SET MaxPasajeros = 10 WHERE MaxPasajeros IS NULL OR MaxPasajeros = 0");
+    // Lo mismo con las columnas de los gastos que se agregaron después.
+    if (db.Database.SqlQueryRaw<int>("SELECT COUNT(*) AS Value FROM pragma_table_info('Expenses') WHERE name = 'Comprobante'").Single() == 0)
+    {
+        db.Database.ExecuteSqlRaw("ALTER TABLE Expenses ADD COLUMN Comprobante TEXT NOT NULL DEFAULT ''");
+        db.Database.ExecuteSqlRaw("ALTER TABLE Expenses ADD COLUMN UpdateStock INTEGER NOT NULL DEFAULT 0");
+    }
     if (!db.Settings.Any(x => x.Key == "passwords_generated"))
     {
         // Claves aleatorias la primera vez: el usuario queda forzado a cambiarlas en el

@@ -111,5 +111,8 @@ public class CajaTests
         Assert.Equal(HttpStatusCode.Forbidden, (await (await s.Cajero()).Delete($"/admin/gastos/{efectivo}")).Item1);
         Assert.Equal(HttpStatusCode.OK, (await admin.Delete($"/admin/gastos/{efectivo}")).Item1);
         Assert.Equal(HttpStatusCode.NotFound, (await admin.Delete($"/admin/gastos/{efectivo}")).Item1);
+        Assert.Equal(0m, (decimal)(await admin.Get("/admin/resumen")).Item2!["egresos"]!);
+        await admin.Delete($"/admin/gastos/{(int)g["id"]!}");
+        Assert.Equal(1, s.Db(db => db.Products.Find(id)!.Stock));
     }
 }

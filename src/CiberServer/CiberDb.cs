@@ -223,6 +223,8 @@ public class Expense
     public string Method { get; set; } = "";
     public decimal Iva { get; set; }
     public string FromCaja { get; set; } = "";
+    public string Comprobante { get; set; } = "";   // el de su salida de efectivo (Payment), si la hubo
+    public bool UpdateStock { get; set; }
 }
 
 public class CajaClose
