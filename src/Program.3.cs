@@ -286,7 +286,8 @@ app.MapGet("/admin/metas", (HttpContext ctx, string? period, CiberDb db) =>
         _ => hoy
     };
     var ventas = db.Payments.Where(p => p.CreatedAt >= desdeMes && p.Amount > 0).ToList();
-    var delPeriodo = ventas.Where(p => p.CreatedAt >= desde).ToList();
+    // la semana puede empezar en el mes anterior: se carga aparte de las del mes
+    var delPeriodo = db.Payments.Where(p => p.CreatedAt >= desde && p.Amount > 0).ToList();
     var goals = LeerMetas(db);
     var meta = period switch
     {

@@ -53,6 +53,9 @@ public class PersonalTests
         Assert.Equal("caja1", (string)fila["cajero"]!);
         Assert.Equal(1200m, (decimal)fila["total"]!);
         Assert.True((bool)fila["cumplio"]!);
+        // la semana toma también lo vendido hace seis días, aunque haya sido el mes anterior
+        s.Db(db => { db.Payments.Add(new Payment { Cashier = "caja1", Amount = 800, CreatedAt = DateTime.Now.Date.AddDays(-6).AddHours(12) }); return db.SaveChanges(); });
+        Assert.Equal(2000m, (decimal)(await admin.Get("/admin/metas?period=semana")).Item2!["total"]!);
         Assert.Equal(HttpStatusCode.Forbidden, (await cajero.Get("/admin/metas")).Item1);
     }
 
