@@ -17,7 +17,7 @@ internal partial class Program
 
     static async Task<IResult> BlacklistRemove(HttpContext ctx, int id, CiberDb db)
     {
-        if (!IsAgentOk(ctx)) return Deny();
+        if (!EsEmpleado(ctx)) return Prohibido();
         var e = await db.Blacklist.FindAsync(id);
         if (e == null) return Results.NotFound(new { error = "No está en la lista." });
         e.Active = false;
@@ -29,7 +29,7 @@ internal partial class Program
 
     static async Task<IResult> BirthdayTypeSave(HttpContext ctx, BirthdayTypeRequest req, CiberDb db)
     {
-        if (!Authz(ctx, db, "precios")) return Deny();
+        if (!TienePermiso(ctx, db, "precios")) return Prohibido();
         if (string.IsNullOrWhiteSpace(req.Name)) return Results.BadRequest(new { error = "Ponele un nombre al paquete." });
         if (req.Price <= 0) return Results.BadRequest(new { error = "Poné un precio válido." });
         var t = req.Id > 0 ? await db.BirthdayTypes.FindAsync(req.Id) : null;
@@ -46,7 +46,7 @@ internal partial class Program
 
     static async Task<IResult> BirthdayTypeDelete(HttpContext ctx, int id, CiberDb db)
     {
-        if (!Authz(ctx, db, "precios")) return Deny();
+        if (!TienePermiso(ctx, db, "precios")) return Prohibido();
         var t = await db.BirthdayTypes.FindAsync(id);
         if (t == null) return Results.NotFound(new { error = "Ese paquete no existe." });
         t.Active = false;
@@ -120,7 +120,7 @@ internal partial class Program
         static IResult instalarAhora(HttpContext ctx)
         {
             if (!ServerUpdater.HayDescargaLista()) return Results.BadRequest(new { error = "Todavía no está descargada. Esperá a que termine." });
-            var quien = AuthData(ctx)?.Name ?? "alguien";
+            var quien = SesionEmpleado(ctx)?.Name ?? "alguien";
             if (!ServerUpdater.InstalarYReiniciar()) return Results.BadRequest(new { error = "No se pudo instalar. Mirá gestionarena-log.txt." });
             return Results.Ok(new { ok = true, version = UpdateState.Version, por = quien,
                 mensaje = "Instalando " + UpdateState.Version + ". La caja se reinicia sola en unos segundos." });
@@ -140,9 +140,9 @@ internal partial class Program
             return Results.Ok(new { ok = true, enVivo = true, version = disponible, mensaje = $"Actualizando a {disponible}. La caja se reinicia sola en unos segundos." });
         }
 
-    static IResult RegistroCambiosPrecios(HttpContext ctx, CiberDb db)
+    static IResult DiferenciasStock(HttpContext ctx, CiberDb db)
     {
-        if (!Authz(ctx, db, "precios")) return Deny();
+        if (!TienePermiso(ctx, db, "precios")) return Prohibido();
         var desde = DateTime.Now.Date.AddDays(-30);
         var lista = db.StockCounts.Where(c => c.At >= desde && c.Difference != 0)
                                   .OrderByDescending(c => c.Id).Take(50)
@@ -155,7 +155,7 @@ internal partial class Program
 
     static async Task<IResult> ProductCreate(HttpContext ctx, ProductRequest req, CiberDb db)
     {
-        if (!Authz(ctx, db, "precios")) return Deny();
+        if (!TienePermiso(ctx, db, "precios")) return Prohibido();
         if (string.IsNullOrWhiteSpace(req.Name)) return Results.BadRequest(new { error = "Ponele un nombre al producto." });
         var code = (req.Code ?? "").Trim().ToUpper();
         if (code.Length == 0)
@@ -181,10 +181,10 @@ internal partial class Program
     static async Task<IResult> VentaTienda(HttpContext ctx, VentaRequest req, CiberDb db)
     {
         // quién vende: quien esté en caja; se exige el permiso 'cobrar' del rol.
-        if (!Authz(ctx, db, "cobrar")) return Deny();
+        if (!TienePermiso(ctx, db, "cobrar")) return Prohibido();
         var items = req.Items ?? new List<VentaLinea>();
         if (items.Count == 0) return Results.BadRequest(new { error = "No agregaste ningún producto." });
-        var emp = AuthData(ctx);
+        var emp = SesionEmpleado(ctx);
         var cajero = emp?.Name ?? "caja";
         decimal total = 0; var detalle = new List<string>();
         foreach (var l in items.Where(x => x.Qty > 0))
@@ -210,8 +210,8 @@ internal partial class Program
 
     static async Task<IResult> CountStock(HttpContext ctx, ConteoRequest req, CiberDb db)
     {
-        if (!Authz(ctx, db, "stock")) return Deny();  // hacer conteo = permiso 'stock' del rol
-        var quien = AuthData(ctx)?.Name ?? "caja";
+        if (!TienePermiso(ctx, db, "stock")) return Prohibido();  // hacer conteo = permiso 'stock' del rol
+        var quien = SesionEmpleado(ctx)?.Name ?? "caja";
         var items = req.Items ?? new List<ConteoItem>();
         if (items.Count == 0) return Results.BadRequest(new { error = "No mandaste ningún producto." });
         int conDif = 0; decimal faltanteTotal = 0; var detalle = new List<object>();
@@ -241,7 +241,7 @@ internal partial class Program
 
     static async Task<IResult> ProductStock(HttpContext ctx, int id, StockRequest req, CiberDb db)
     {
-        if (!Authz(ctx, db, "precios")) return Deny();
+        if (!TienePermiso(ctx, db, "precios")) return Prohibido();
         var p = await db.Products.FindAsync(id);
         if (p == null) return Results.NotFound(new { error = "Producto no encontrado." });
         p.Stock = req.Stock; await db.SaveChangesAsync();
@@ -259,7 +259,7 @@ internal partial class Program
         if (amount <= 0) return Results.BadRequest(new { error = "Poné un monto válido." });
         var fecha = DateTime.TryParse(req.Date, out var d) ? d : DateTime.Now;
         var metodo = string.IsNullOrWhiteSpace(req.Method) ? "Efectivo" : req.Method.Trim();
-        var quien = !string.IsNullOrWhiteSpace(req.LoadedBy) ? req.LoadedBy : (AuthData(ctx)?.Name ?? "caja");
+        var quien = !string.IsNullOrWhiteSpace(req.LoadedBy) ? req.LoadedBy : (SesionEmpleado(ctx)?.Name ?? "caja");
         var cajaOrigen = string.IsNullOrWhiteSpace(req.FromCaja) ? "General" : req.FromCaja.Trim();
         var exp = new Expense
         {
@@ -296,7 +296,7 @@ internal partial class Program
 
     static async Task<IResult> ExpenseDelete(HttpContext ctx, int id, CiberDb db)
     {
-        if (!Authz(ctx, db, "anular")) return Deny();
+        if (!TienePermiso(ctx, db, "anular")) return Prohibido();
         var e = await db.Expenses.FindAsync(id);
         if (e == null) return Results.NotFound();
         db.Expenses.Remove(e);
@@ -317,7 +317,7 @@ internal partial class Program
 
     static async Task<IResult> SetZone(HttpContext ctx, string pcName, ZoneRequest req, CiberDb db)
     {
-        if (!IsAgentOk(ctx)) return Deny();
+        if (!EsEmpleado(ctx)) return Prohibido();
         var cfg = db.PcConfigs.FirstOrDefault(c => c.PcName == pcName);
         if (cfg == null) { cfg = new PcConfig { PcName = pcName }; db.PcConfigs.Add(cfg); }
         cfg.Zone = (req.Zone ?? "").Trim();

@@ -6,11 +6,11 @@ using Microsoft.EntityFrameworkCore;
 
 partial class Program
 {
-    private sealed partial class cl
+    private sealed partial class PanelAdmin
     {
         internal IResult ResumenVentas(HttpContext ctx, string period, int? branch, CiberDb db)
         {
-            if (!agq(ctx, db, "cajageneral")) return Program.td();
+            if (!TienePermiso(ctx, db, "cajageneral")) return Prohibido();
             // "mes" starts at midnight on the 1st of the current month in local time. Any other
             // value, including null, starts at midnight today.
             var desde = period == "mes" ? new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1) : DateTime.Now.Date;
@@ -37,11 +37,11 @@ partial class Program
 
         internal async Task<IResult> SubirFondo(HttpContext ctx, string pcName, IFormFile file, bool? all, CiberDb db, AgentRegistry reg, IHubContext<AgentHub> hub)
         {
-            var fondo = new Program.cu();
+            var fondo = new EnvioFondo();
             fondo.db = db;
             fondo.reg = reg;
             fondo.hub = hub;
-            if (!agm(ctx)) return Program.td();
+            if (!EsEmpleado(ctx)) return Prohibido();
             if (file == null || file.Length == 0) return Results.BadRequest(new { error = "No llegó la imagen." });
             fondo.dir = Path.Combine(AppContext.BaseDirectory, "wwwroot", "backgrounds");
             Directory.CreateDirectory(fondo.dir);
@@ -61,19 +61,19 @@ partial class Program
                 // moment gets the image, one after another.
                 foreach (var n in fondo.reg.Snapshot().Select(s => s.PcName))
                 {
-                    await fondo.ajb(n);
+                    await fondo.AplicarA(n);
                 }
             }
             else
             {
-                await fondo.ajb(pcName);
+                await fondo.AplicarA(pcName);
             }
             return Results.Ok(new { ok = true });
         }
 
         internal async Task<IResult> GuardarTextoPantalla(HttpContext ctx, string pcName, ScreenTextRequest req, CiberDb db, AgentRegistry reg, IHubContext<AgentHub> hub)
         {
-            if (!agm(ctx)) return Program.td();
+            if (!EsEmpleado(ctx)) return Prohibido();
             // The config row is created on the first save for a PC that has none.
             var cfg = await db.PcConfigs.FirstOrDefaultAsync(c => c.PcName == pcName);
             if (cfg == null)
@@ -93,7 +93,7 @@ partial class Program
 
         internal async Task<IResult> IniciarCaptura(HttpContext ctx, string pcName, AgentRegistry reg, IHubContext<AgentHub> hub, CiberDb db)
         {
-            if (!agq(ctx, db, "remoto")) return Program.td();
+            if (!TienePermiso(ctx, db, "remoto")) return Prohibido();
             var cid = reg.GetConnection(pcName);
             if (cid == null) return Results.NotFound(new { error = "La PC no está conectada." });
             await hub.Clients.Client(cid).SendAsync("StartCapture");
@@ -102,13 +102,13 @@ partial class Program
 
         internal IResult ObtenerCaptura(HttpContext ctx, string pcName, ScreenStore screens, CiberDb db)
         {
-            if (!agq(ctx, db, "remoto")) return Program.td();
+            if (!TienePermiso(ctx, db, "remoto")) return Prohibido();
             return Results.Json(new { image = screens.Get(pcName) });
         }
 
         internal async Task<IResult> EnviarInput(HttpContext ctx, string pcName, InputEvent ev, AgentRegistry reg, IHubContext<AgentHub> hub, CiberDb db)
         {
-            if (!agq(ctx, db, "remoto")) return Program.td();
+            if (!TienePermiso(ctx, db, "remoto")) return Prohibido();
             var cid = reg.GetConnection(pcName);
             // Input for a disconnected PC is dropped and still answers ok. The capture start below
             // returns 404 in that case.
@@ -120,10 +120,10 @@ partial class Program
         {
             // With no signed-in user the shift is tracked under "caja". CerrarCaja uses the same
             // fallback, so status and close cover the same payments.
-            var cajero = agn(ctx)?.Name ?? "caja";
-            var modo = Program.tj(db);
-            var desde = Program.tl(db, modo, cajero);
-            var payments = Program.tm(db, modo, cajero, desde);
+            var cajero = SesionEmpleado(ctx)?.Name ?? "caja";
+            var modo = ModoCaja(db);
+            var desde = InicioTurno(db, modo, cajero);
+            var payments = PagosDelTurno(db, modo, cajero, desde);
             return Results.Json(new
             {
                 modo,
@@ -139,10 +139,10 @@ partial class Program
 
         internal async Task<IResult> CerrarCaja(HttpContext ctx, CajaCierreRequest req, CiberDb db)
         {
-            var cajero = agn(ctx)?.Name ?? "caja";
-            var modo = Program.tj(db);
-            var desde = Program.tl(db, modo, cajero);
-            var payments = Program.tm(db, modo, cajero, desde);
+            var cajero = SesionEmpleado(ctx)?.Name ?? "caja";
+            var modo = ModoCaja(db);
+            var desde = InicioTurno(db, modo, cajero);
+            var payments = PagosDelTurno(db, modo, cajero, desde);
             var expectedCash = payments.Where(p => p.Method == "Efectivo").Sum(p => p.Amount);
             // Difference is counted minus expected, so a shortfall is negative. Example: expected
             // 5000 and counted 4800 gives -200.
@@ -154,7 +154,7 @@ partial class Program
 
         internal async Task<IResult> GuardarModoCaja(HttpContext ctx, ModoCajaRequest req, CiberDb db)
         {
-            if (!agl(ctx)) return Program.td();
+            if (!EsDueno(ctx)) return Prohibido();
             // Anything other than "vendedor", after trimming and ignoring case, is saved as
             // "turno", including null.
             var modo = (req.Modo ?? "").Trim().ToLower() == "vendedor" ? "vendedor" : "turno";
@@ -167,7 +167,7 @@ partial class Program
 
         internal IResult ObtenerPermisosRol(HttpContext ctx, CiberDb db)
         {
-            var perms = ago(db);
+            var perms = PermisosPorRol(db);
             var saved = db.Settings.FirstOrDefault(s => s.Key == "modulosOcultos")?.Value;
             // Both roles default to nothing hidden. Malformed stored JSON keeps these defaults. A
             // stored map missing a role yields an empty list through TryGetValue below.
@@ -189,7 +189,7 @@ partial class Program
 
         internal async Task<IResult> GuardarPermisosRol(HttpContext ctx, RolePermsRequest req, CiberDb db)
         {
-            if (!agl(ctx)) return Program.td();
+            if (!EsDueno(ctx)) return Prohibido();
             var perms = new Dictionary<string, string[]> { ["cajero"] = FiltrarCaps(req.Cajero), ["encargado"] = FiltrarCaps(req.Encargado) };
             var json = JsonSerializer.Serialize(perms);
             var change = await db.Settings.FirstOrDefaultAsync(s => s.Key == "rolePerms");
@@ -232,7 +232,7 @@ partial class Program
 
         internal async Task<IResult> GuardarHappyHour(HttpContext ctx, HappyRequest req, CiberDb db)
         {
-            if (!agq(ctx, db, "precios")) return Program.td();
+            if (!TienePermiso(ctx, db, "precios")) return Prohibido();
             if (string.IsNullOrWhiteSpace(req.Name))
             {
                 return Results.BadRequest(new { error = "Ponele un nombre a la promo." });
@@ -276,7 +276,7 @@ partial class Program
 
         internal async Task<IResult> BorrarHappyHour(HttpContext ctx, int id, CiberDb db)
         {
-            if (!agq(ctx, db, "precios")) return Program.td();
+            if (!TienePermiso(ctx, db, "precios")) return Prohibido();
             var happy = await db.HappyHours.FindAsync(id);
             if (happy == null) return Results.NotFound(new { error = "Esa promo no existe." });
             // Deleting only deactivates the promo. The row stays in the table.
@@ -287,7 +287,7 @@ partial class Program
 
         internal async Task<IResult> GuardarTicket(HttpContext ctx, TicketCfg req, CiberDb db)
         {
-            if (!agm(ctx)) return Program.td();
+            if (!EsEmpleado(ctx)) return Prohibido();
             var json = JsonSerializer.Serialize(req);
             var row = await db.Settings.FirstOrDefaultAsync(s => s.Key == "ticket");
             if (row == null) db.Settings.Add(new AppSetting { Key = "ticket", Value = json });
@@ -298,7 +298,7 @@ partial class Program
 
         internal async Task<IResult> GuardarLoyalty(HttpContext ctx, LoyaltyReq req, CiberDb db)
         {
-            if (!agl(ctx)) return Program.td();
+            if (!EsDueno(ctx)) return Prohibido();
             // An inactive program is stored without validating its numbers.
             if (req.Activo)
             {
@@ -316,8 +316,8 @@ partial class Program
 
         internal async Task<IResult> CanjearPremio(HttpContext ctx, int id, CiberDb db)
         {
-            if (!agq(ctx, db, "miembros")) return Program.td();
-            var cfg = Program.tg(db);
+            if (!TienePermiso(ctx, db, "miembros")) return Prohibido();
+            var cfg = LeerFidelizacion(db);
             if (!cfg.Activo) return Results.BadRequest(new { error = "La fidelización está apagada." });
             var m = await db.Members.FindAsync(id);
             if (m == null) return Results.NotFound(new { error = "Miembro no encontrado." });
@@ -328,21 +328,21 @@ partial class Program
             // Minutes are turned into seconds as a long. Example: 30 minutes adds 1800.
             m.BalanceSeconds += cfg.MinutosPremio * 60L;
             // deja rastro en el historial (monto 0 = no mueve caja)
-            db.Payments.Add(new Payment { Comprobante = $"PREMIO-{DateTime.Now:yyyyMMddHHmmss}", PcName = "-", PackName = $"🎁 Premio fidelidad: {cfg.MinutosPremio} min", Minutes = cfg.MinutosPremio, Amount = 0, GeneralAmount = 0, Method = "Premio", ClientName = m.Name, Cashier = agn(ctx)?.Name ?? "caja", Attraction = "Fidelización", CreatedAt = DateTime.Now });
+            db.Payments.Add(new Payment { Comprobante = $"PREMIO-{DateTime.Now:yyyyMMddHHmmss}", PcName = "-", PackName = $"🎁 Premio fidelidad: {cfg.MinutosPremio} min", Minutes = cfg.MinutosPremio, Amount = 0, GeneralAmount = 0, Method = "Premio", ClientName = m.Name, Cashier = SesionEmpleado(ctx)?.Name ?? "caja", Attraction = "Fidelización", CreatedAt = DateTime.Now });
             await db.SaveChangesAsync();
             return Results.Ok(new { ok = true, minutos = cfg.MinutosPremio, puntos = m.Points });
         }
 
         internal async Task<IResult> AgregarBlacklist(HttpContext ctx, BlacklistRequest req, CiberDb db)
         {
-            if (!agm(ctx)) return Program.td();
+            if (!EsEmpleado(ctx)) return Prohibido();
             if (string.IsNullOrWhiteSpace(req.Name)) return Results.BadRequest(new { error = "Poné el nombre o usuario del cliente." });
             var nombre = req.Name.Trim();
             // The duplicate check ignores case and looks only at active entries, so a name whose
             // entry is inactive can be added again.
             if (db.Blacklist.Any(b => b.Active && b.Name.ToLower() == nombre.ToLower())) return Results.BadRequest(new { error = "Ese cliente ya está en la lista." });
             // A null phone or reason is stored as an empty string.
-            db.Blacklist.Add(new BlacklistEntry { Name = nombre, Phone = req.Phone ?? "", Reason = req.Reason ?? "", Hard = req.Hard, AddedBy = agn(ctx)?.Name ?? "caja", CreatedAt = DateTime.Now });
+            db.Blacklist.Add(new BlacklistEntry { Name = nombre, Phone = req.Phone ?? "", Reason = req.Reason ?? "", Hard = req.Hard, AddedBy = SesionEmpleado(ctx)?.Name ?? "caja", CreatedAt = DateTime.Now });
             await db.SaveChangesAsync();
             return Results.Ok(new { ok = true });
         }

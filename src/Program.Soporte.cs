@@ -24,23 +24,15 @@ partial class Program
             .Join(db.Employees.Where(x => x.Active), t => t.EmployeeId, x => x.Id, (t, x) => x).FirstOrDefault();
         return e == null ? null : empSessions[tk] = new EmpSession(e.Id, e.Name, e.Role, e.BranchId);
     }
-    static EmpSession? AuthData(HttpContext ctx) => SesionEmpleado(ctx);
-    static EmpSession? agn(HttpContext ctx) => SesionEmpleado(ctx);
 
     static bool EsDueno(HttpContext ctx) => SesionEmpleado(ctx)?.Role == "admin";
-    static bool agl(HttpContext ctx) => EsDueno(ctx);
     static bool EsEncargado(HttpContext ctx) => SesionEmpleado(ctx)?.Role is "admin" or "encargado";
-    static bool IsAgentOk(HttpContext ctx) => SesionEmpleado(ctx) != null;
-    static bool agm(HttpContext ctx) => IsAgentOk(ctx);
+    static bool EsEmpleado(HttpContext ctx) => SesionEmpleado(ctx) != null;
 
     static bool TienePermiso(HttpContext ctx, CiberDb db, string cap) => SesionEmpleado(ctx) is { } s
-        && (s.Role == "admin" || (ago(db).TryGetValue(s.Role, out var caps) && caps.Contains(cap)));
-    static bool Authz(HttpContext ctx, CiberDb db, string cap) => TienePermiso(ctx, db, cap);
-    static bool agq(HttpContext ctx, CiberDb db, string cap) => TienePermiso(ctx, db, cap);
+        && (s.Role == "admin" || (PermisosPorRol(db).TryGetValue(s.Role, out var caps) && caps.Contains(cap)));
 
     static IResult Prohibido() => Results.Json(new { error = "No tenés permiso para hacer esto." }, statusCode: 403);
-    static IResult Deny() => Prohibido();
-    static IResult td() => Prohibido();
 
     // ---------- Permisos por rol ----------
 
@@ -49,14 +41,14 @@ partial class Program
         "fidelizacion", "happyhour", "ticket", "listanegra", "cumples", "tienda", "stock", "gastos", "actualizacion"];
 
     /// <summary>Las caps de cada rol ("rolePerms"); sin guardar: cajero cobra y atiende miembros, encargado todo.</summary>
-    static Dictionary<string, string[]> ago(CiberDb db)
+    static Dictionary<string, string[]> PermisosPorRol(CiberDb db)
     {
         var perms = new Dictionary<string, string[]> { ["cajero"] = ["cobrar", "miembros"], ["encargado"] = CapsValidas };
         foreach (var (rol, caps) in Leer(db, "rolePerms", new Dictionary<string, string[]>())) perms[rol] = caps;
         return perms;
     }
 
-    private sealed partial class cl
+    private sealed partial class PanelAdmin
     {
         Func<string, bool>? age, agf;
     }
@@ -70,18 +62,18 @@ partial class Program
         catch { return porDefecto; }
     }
     static GoalsCfg LeerMetas(CiberDb db) => Leer(db, "goals", new GoalsCfg(false, 0, 0, 0, ""));
-    static LoyaltyCfg tg(CiberDb db) => Leer(db, "loyalty", new LoyaltyCfg(false, 0, 0, 0));
+    static LoyaltyCfg LeerFidelizacion(CiberDb db) => Leer(db, "loyalty", new LoyaltyCfg(false, 0, 0, 0));
 
     // ---------- Caja ----------
 
-    static string tj(CiberDb db) => db.Settings.FirstOrDefault(s => s.Key == "cajaModo")?.Value ?? "turno";
+    static string ModoCaja(CiberDb db) => db.Settings.FirstOrDefault(s => s.Key == "cajaModo")?.Value ?? "turno";
 
     /// <summary>Desde cuándo va el turno: el último cierre (del cajero, en modo "vendedor"), si no el comienzo del día.</summary>
-    static DateTime tl(CiberDb db, string modo, string cajero) =>
+    static DateTime InicioTurno(CiberDb db, string modo, string cajero) =>
         db.CajaCloses.Where(c => modo != "vendedor" || c.Cashier == cajero)
             .OrderByDescending(c => c.Id).Select(c => (DateTime?)c.ClosedAt).FirstOrDefault() ?? DateTime.Now.Date;
 
-    static List<Payment> tm(CiberDb db, string modo, string cajero, DateTime desde) =>
+    static List<Payment> PagosDelTurno(CiberDb db, string modo, string cajero, DateTime desde) =>
         db.Payments.Where(p => p.CreatedAt >= desde && !p.Voided && (modo != "vendedor" || p.Cashier == cajero)).ToList();
 
     // ---------- Actualizador y log ----------
@@ -98,8 +90,8 @@ partial class Program
 
     // ---------- Fondos de pantalla ----------
 
-    /// <summary>Lo que SubirFondo prepara una vez y aplica a cada PC con ajb.</summary>
-    private sealed class cu
+    /// <summary>Lo que SubirFondo prepara una vez y aplica a cada PC con AplicarA.</summary>
+    private sealed class EnvioFondo
     {
         public CiberDb db = null!;
         public AgentRegistry reg = null!;
@@ -107,7 +99,7 @@ partial class Program
         public string dir = "", ext = "";
         public byte[] bytes = [];
 
-        public async Task ajb(string pcName)
+        public async Task AplicarA(string pcName)
         {
             var archivo = $"{pcName}_{DateTime.Now:yyyyMMddHHmmssfff}{ext}";
             await File.WriteAllBytesAsync(Path.Combine(dir, archivo), bytes);

@@ -449,7 +449,7 @@ app.UseStaticFiles(new StaticFileOptions { FileProvider = new Microsoft.Extensio
 app.MapHub<AgentHub>("/hub");
 
 // === Panel del admin ===
-var c = new cl();
+var c = new PanelAdmin();
 app.MapPost("/admin/login", Login);
 // sin period el resumen es el de hoy: el parámetro es opcional
 app.MapGet("/admin/resumen", (HttpContext ctx, string? period, int? branch, CiberDb db) => c.ResumenVentas(ctx, period!, branch, db));
@@ -477,7 +477,7 @@ app.MapPost("/admin/productos", ProductCreate);
 app.MapPut("/admin/productos/{id}/stock", ProductStock);
 app.MapPost("/admin/tienda/venta", VentaTienda);
 app.MapPost("/admin/stock/conteo", CountStock);
-app.MapGet("/admin/stock/diferencias", RegistroCambiosPrecios);
+app.MapGet("/admin/stock/diferencias", DiferenciasStock);
 app.MapPost("/admin/gastos", ExpenseCreate);
 app.MapDelete("/admin/gastos/{id}", ExpenseDelete);
 app.MapGet("/admin/actualizacion", info);
