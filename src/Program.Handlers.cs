@@ -253,8 +253,8 @@ internal partial class Program
     static async Task<IResult> ExpenseCreate(HttpContext ctx, ExpenseRequest req, CiberDb db)
     {
         var items = req.Items ?? new List<InvoiceItem>();
-        var neto = items.Sum(i => (decimal)i.Qty * i.Cost);
-        var iva = items.Sum(i => (decimal)i.Qty * i.Cost * (i.IvaPct / 100m));
+        var neto = items.Sum(i => i.Qty * i.Cost);
+        var iva = items.Sum(i => i.Qty * i.Cost * (i.IvaPct / 100m));
         var amount = items.Count > 0 ? (neto + iva) : req.Amount;   // si hay factura, manda el total calculado
         if (amount <= 0) return Results.BadRequest(new { error = "Poné un monto válido." });
         var fecha = DateTime.TryParse(req.Date, out var d) ? d : DateTime.Now;

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 
 partial class Program
 {
-    private sealed partial class PanelAdmin
+    private sealed class PanelAdmin
     {
         internal IResult ResumenVentas(HttpContext ctx, string period, int? branch, CiberDb db)
         {
@@ -212,7 +212,7 @@ partial class Program
             // "cobrar" is always appended after filtering, so every role keeps it even when the
             // request leaves it out. Distinct drops the copy if it was already sent. Unknown caps
             // are discarded.
-            return ((xs ?? Array.Empty<string>()).Where(age ??= new Func<string, bool>(EsCapValida))).Append("cobrar").Distinct().ToArray();
+            return (xs ?? Array.Empty<string>()).Where(EsCapValida).Append("cobrar").Distinct().ToArray();
         }
 
         internal bool EsCapValida(string c)
@@ -222,7 +222,7 @@ partial class Program
 
         internal string[] FiltrarModulos(string[]? xs)
         {
-            return (xs ?? Array.Empty<string>()).Where(agf ??= new Func<string, bool>(EsModuloValido)).Distinct().ToArray();
+            return (xs ?? Array.Empty<string>()).Where(EsModuloValido).Distinct().ToArray();
         }
 
         internal bool EsModuloValido(string m)

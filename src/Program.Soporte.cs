@@ -48,11 +48,6 @@ partial class Program
         return perms;
     }
 
-    private sealed partial class PanelAdmin
-    {
-        Func<string, bool>? age, agf;
-    }
-
     // ---------- Configuraciones guardadas ----------
 
     static T Leer<T>(CiberDb db, string key, T porDefecto)

@@ -168,7 +168,7 @@ using (var scope = app.Services.CreateScope())
             db.Database.ExecuteSqlRaw("DELETE FROM Members");
             db.Database.ExecuteSqlRaw("DELETE FROM Sessions");
             db.SaveChanges();
-            foreach (var f in new[] { dataArchivos.Single(x => x == "cola.json"), dataArchivos.Single(x => x == "ingresos.json") })
+            foreach (var f in new[] { "cola.json", "ingresos.json" })
                 try { File.Delete(f); } catch { }
             try { foreach (var f in Directory.GetFiles("backgrounds", "qrprint_*")) File.Delete(f); } catch { }
             db.Settings.Add(new AppSetting { Key = "demo_purge_v1", Value = "1" });
